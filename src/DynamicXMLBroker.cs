@@ -31,7 +31,7 @@ namespace RalmeTia._400BLR.LAB2.DynamicService
 					{ "Int32", SoType.Number },
 					{ "String", SoType.Text },
 					{ "Boolean", SoType.YesNo },
-					{ "Date", SoType.DateTime }
+					{ "DateTime", SoType.DateTime }
 				};
 				// This must happen before DiscoverXMLFileSchema, which reads the mappings back
 				// from the configuration under this exact key.

@@ -1,3 +1,4 @@
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Transactions;
@@ -63,6 +64,23 @@ namespace DynamicService.Tests
 			foreach (XElement method in order.Elements("Method"))
 				Assert.Equal(Items(order, "Property"), Items(method, "ReturnProperty"));
 			Assert.Equal("id:Text", Items(order.Elements("Method").Last(), "Parameter"));
+		}
+
+		[Fact]
+		public void DescribeSchemaMapsTheColumnTypesOfAnInlineSchema()
+		{
+			DataTable table = new DataTable("item");
+			table.Columns.Add("id", typeof(int));
+			table.Columns.Add("name", typeof(string));
+			table.Columns.Add("done", typeof(bool));
+			table.Columns.Add("due", typeof(System.DateTime));
+			string path = Path.GetTempFileName();
+			table.WriteXml(path, XmlWriteMode.WriteSchema);
+
+			var (broker, package) = Describe(path);
+
+			Assert.True(broker.ServicePackage.IsSuccessful);
+			Assert.Equal("id:Number,name:Text,done:YesNo,due:DateTime", Items(package.Element("Service").Element("ServiceObject"), "Property"));
 		}
 
 		[Fact]
