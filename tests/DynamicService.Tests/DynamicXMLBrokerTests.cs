@@ -11,16 +11,6 @@ namespace DynamicService.Tests
 	public class DynamicXMLBrokerTests
 	{
 		/// <summary>
-		/// Writes the XML text to a new temporary file and returns its path.
-		/// </summary>
-		private static string WriteFile(string xml)
-		{
-			string path = Path.GetTempFileName();
-			File.WriteAllText(path, xml);
-			return path;
-		}
-
-		/// <summary>
 		/// Describes the file at the path, or with no XMLFilePath setting when the path is null.
 		/// </summary>
 		private static (DynamicXMLBroker Broker, XElement Package) Describe(string path)
@@ -52,7 +42,10 @@ namespace DynamicService.Tests
 		[Fact]
 		public void DescribeSchemaMakesAServiceObjectOfEachInferredTable()
 		{
-			var (broker, package) = Describe(WriteFile("<orders><order><id>1</id><customer>Ann</customer><line><product>Tea</product><qty>2</qty></line><line><product>Cup</product><qty>1</qty></line></order><order><id>2</id><customer>Bo</customer><line><product>Jam</product><qty>3</qty></line></order></orders>"));
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "<orders><order><id>1</id><customer>Ann</customer><line><product>Tea</product><qty>2</qty></line><line><product>Cup</product><qty>1</qty></line></order><order><id>2</id><customer>Bo</customer><line><product>Jam</product><qty>3</qty></line></order></orders>");
+
+			var (broker, package) = Describe(path);
 
 			Assert.True(broker.ServicePackage.IsSuccessful);
 			XElement service = package.Element("Service");
